@@ -10,8 +10,8 @@ namespace InventoryPlusPlugIn
     public class PluginEventArgs : EventArgs
     {
         public PluginType pluginType { get; set; }
-        public object param { get; set; }
-        public object Result { get; set; }
+        public dynamic param { get; set; }
+        public dynamic Result { get; set; }
     }
     public interface IVisualPlugin : INotifyPropertyChanged, IDisposable
     {
@@ -60,6 +60,14 @@ namespace InventoryPlusPlugIn
         PaymentTerminal,
         OmnichannelSync,
         RfidJewellery,
-        EInvoiceEWB
+        EInvoiceEWB,
+        Hook,
+        ImpExp,
+        ExtendedForm,
+        GetCustomEntity,
+        InjectMenuScreenUI,
+        EWBOperationDetails,
+        READONLY,
+        Notify
     }
 }

@@ -29,7 +29,7 @@ namespace EInvoiceEWB.Views
         public string ErrorMessage { get => _errorMessage; set { _errorMessage = value; OnPropertyChanged(nameof(ErrorMessage)); } }
 
         // Raw Data Container
-        public object BillData { get; set; } = null!;
+        public dynamic BillData { get; set; } = null!;
 
         public event PropertyChangedEventHandler? PropertyChanged;
         protected void OnPropertyChanged(string propName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propName));

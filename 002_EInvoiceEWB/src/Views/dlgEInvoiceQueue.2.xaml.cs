@@ -1,4 +1,3 @@
-using EInvoiceEWB.ViewModels;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections;

@@ -10,7 +10,6 @@ using EInvoiceEWB.Models;
 using EInvoiceEWB.Models.GovSchema;
 using Newtonsoft.Json;
 using EInvoiceEWB.Services;
-using EInvoiceEWB.UI.Forms;
 
 namespace EInvoiceEWB.Automation.WebView2
 {
