@@ -224,7 +224,7 @@ namespace EInvoiceEWB.Services
         /// matched without regard to case. A null value, a missing name or a failed conversion
         /// returns the fallback.
         /// </summary>
-        private static T GetPropValue<T>(object obj, string propName, T fallback)
+        internal static T GetPropValue<T>(object obj, string propName, T fallback)
         {
             if (obj == null) return fallback;
 

@@ -25,7 +25,7 @@ namespace EInvoiceEWB.Views
         /// Works the queue one bill at a time on the UI thread; each submission is awaited before
         /// the next starts, so portal calls never overlap and the progress bar advances in order.
         /// </summary>
-        private async void btnProcessSelected_Click(object sender, RoutedEventArgs e)
+        private async Task ProcessSelectedItemsAsync()
         {
             // Only rows of type "INV" are taken; other selected rows are ignored, and a selection
             // holding none of them shows the notice and returns.

@@ -35,6 +35,7 @@ namespace EInvoiceEWB.Views
         public dlgEInvoiceQueue(string billNo, DateTime? billDate = null, string docType = "INV")
         {
             InitializeComponent();
+            ConnectEvents();
             _preloadedBillNo = billNo;
             _preloadedBillDate = billDate;
             // A null or blank type falls back to "INV"; any other value besides "CHL" is also

@@ -381,8 +381,8 @@ namespace EInvoiceEWB.Automation.WebView2
 
                 var sampleItems = new System.Collections.Generic.List<object> {
                     new System.Collections.Generic.Dictionary<string, object> {
-                        { "item_name", "Test Diagnostic Scanner" }, { "hsn_Code", "84716070" },
-                        { "qty", 1.0m }, { "rate", 1000.0m }, { "amount_taxable", 1000.0m }, { "tax_per", 18.0m }
+                        { "item_name", "Test Diagnostic Scanner" }, { "hsn_code", "84716070" },
+                        { "qty", 1.0m }, { "rate", 1000.0m }, { "taxable_amount", 1000.0m }, { "tax_rate", 18.0m }
                     }
                 };
 
