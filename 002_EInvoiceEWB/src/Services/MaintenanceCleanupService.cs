@@ -35,7 +35,8 @@ namespace EInvoiceEWB.Services
                     PurgeTemporaryQrBitmaps(1);
                 }
 
-                string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InventoryPlus");
+                // The portal windows keep their browser profiles under the roaming AppData folder.
+                string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "InventoryPlus");
                 if (Directory.Exists(appData))
                 {
                     foreach (string profile in Directory.GetDirectories(appData, "EInvoice_Profile_*"))
