@@ -90,7 +90,7 @@ namespace EInvoiceEWB.Services
             // Save local JSON file for manual upload (Ready_To_Upload folder)
             string uploadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InventoryPlus", "EInvoice_Output", "Ready_To_Upload");
             if (!Directory.Exists(uploadFolder)) Directory.CreateDirectory(uploadFolder);
-            string jsonFileName = $"INV_{billNo}_{DateTime.Now:yyyyMMdd_HHmmss}.json";
+            string jsonFileName = string.Join("_", $"INV_{billNo}_{DateTime.Now:yyyyMMdd_HHmmss}.json".Split(Path.GetInvalidFileNameChars()));
             string jsonFilePath = Path.Combine(uploadFolder, jsonFileName);
             // The file is written before any portal attempt, so the upload assistant always has a
             // file path to offer. The name adds a timestamp to the second, so re-saving the same

@@ -35,7 +35,7 @@ namespace EInvoiceEWB.Views
                 var dlg = new Microsoft.Win32.SaveFileDialog();
                 dlg.Title = $"Export Government E-Way Bill JSON - {target.DocType} #{target.BillNo}";
                 dlg.Filter = "JSON files (*.json)|*.json|All files (*.*)|*.*";
-                dlg.FileName = $"EWB_{target.DocType}_{target.BillNo}.json";
+                dlg.FileName = string.Join("_", $"EWB_{target.DocType}_{target.BillNo}.json".Split(System.IO.Path.GetInvalidFileNameChars()));
 
                 if (dlg.ShowDialog() == true)
                 {
@@ -86,7 +86,7 @@ namespace EInvoiceEWB.Views
                     string tempDir = System.IO.Path.Combine(localAppData, "InventoryPlus", "EwbJson");
                     System.IO.Directory.CreateDirectory(tempDir);
 
-                    jsonPath = System.IO.Path.Combine(tempDir, $"EWB_{target.DocType}_{target.BillNo}.json");
+                    jsonPath = System.IO.Path.Combine(tempDir, string.Join("_", $"EWB_{target.DocType}_{target.BillNo}.json".Split(System.IO.Path.GetInvalidFileNameChars())));
                     System.IO.File.WriteAllText(jsonPath, formatted);
                 }
 
