@@ -1,6 +1,9 @@
 using System;
 using System.Dynamic;
+using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
 using EInvoiceEWB.Data;
 using EInvoiceEWB.Models;
 using Xunit;
@@ -88,6 +91,43 @@ namespace EInvoiceEWB.Tests
             EInvoiceRepository.InvalidateCache();
             Assert.Null(EInvoiceRepository.GetByBillNo(SellerGstin, billDate, "D-21"));
             Assert.False(EInvoiceRepository.DeleteRecord(SellerGstin, billDate, "D-21"));
+        }
+
+        [Fact]
+        public void UnreadableOrUnwritableYearFileIsNeitherOverwrittenNorCached()
+        {
+            var billDate = new DateTime(2026, 2, 10);
+            string yearFile = Path.Combine(EInvoiceRepository.GetDataDirectory(SellerGstin, "FY_2025_2026"), "einvoices.json");
+            File.WriteAllText(yearFile, "[{\"BillNo\":\"K-1\",");
+            Assert.Null(EInvoiceRepository.GetByBillNo(SellerGstin, billDate, "K-1"));
+            Assert.ThrowsAny<Exception>(() => Store("K-2", billDate, true));
+            Assert.Equal("[{\"BillNo\":\"K-1\",", File.ReadAllText(yearFile));
+
+            File.Delete(yearFile);
+            Directory.CreateDirectory(yearFile);
+            Assert.ThrowsAny<Exception>(() => Store("K-3", billDate, true));
+            Assert.Null(EInvoiceRepository.GetByBillNo(SellerGstin, billDate, "K-3"));
+        }
+
+        [Fact]
+        public void PendingQueueKeepsLastYearsItemsAndReadsWhileSaving()
+        {
+            Store("P-1", DateTime.Now.AddYears(-1), false);
+            Assert.Equal(new[] { "P-1" }, EInvoiceRepository.GetPendingQueue(SellerGstin).Select(r => r.BillNo));
+
+            var saving = Task.Run(() =>
+            {
+                for (int i = 0; i < 300; i++) Store("P-" + (i + 2), DateTime.Now, false);
+            });
+            try
+            {
+                while (!saving.IsCompleted) EInvoiceRepository.GetPendingQueue(SellerGstin);
+            }
+            finally
+            {
+                saving.Wait();
+            }
+            Assert.Equal(301, EInvoiceRepository.GetPendingQueue(SellerGstin).Count);
         }
     }
 }

@@ -62,19 +62,23 @@ namespace EInvoiceEWB.Data
             return Path.Combine(GetDataDirectory(gstin, fyKey), "einvoices.json");
         }
 
-        /// <summary>Loads all bills from the current Financial Year database file into high-speed in-memory cache.</summary>
-        public static List<EInvoiceResult> GetAllByFinancialYear(string gstin, string fyKey)
+        /// <summary>
+        /// Loads all bills from the current Financial Year database file into high-speed in-memory cache.
+        /// A file that cannot be read gives an empty list that is not cached, or, for the writers,
+        /// throws, so that no save writes over the records the file still holds.
+        /// </summary>
+        public static List<EInvoiceResult> GetAllByFinancialYear(string gstin, string fyKey, bool throwOnReadError = false)
         {
             string cacheKey = $"{gstin}_{fyKey}";
-            // Returns the shared cached list itself, not a copy; callers that change it change the
-            // cache.
+            // Returns the shared cached list itself, not a copy. The writers change a copy and
+            // cache it in its place, so a list once returned is never changed.
             if (_cache.TryGetValue(cacheKey, out var cached))
             {
                 return cached;
             }
 
-            // Lock is taken only after the cache miss, so two threads may both read the file; the
-            // later one's list replaces the earlier in the cache.
+            // Lock is taken only after the cache miss, so two threads may both read the file; each
+            // reads it under the lock, so the later one's list matches the file as last written.
             lock (_fileLock)
             {
                 try
@@ -94,6 +98,8 @@ namespace EInvoiceEWB.Data
                 catch (Exception ex)
                 {
                     Console.WriteLine("[EInvoiceRepository] Error reading FY records: " + ex.Message);
+                    if (throwOnReadError) throw;
+                    return new List<EInvoiceResult>();
                 }
 
                 var empty = new List<EInvoiceResult>();
@@ -119,13 +125,16 @@ namespace EInvoiceEWB.Data
             return yearData.FirstOrDefault(r => string.Equals(r.BillNo, billNo.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Saves or updates a single record securely into its corresponding financial year workspace.</summary>
+        /// <summary>
+        /// Saves or updates a single record securely into its corresponding financial year workspace.
+        /// Throws, after logging, when the year file cannot be read or written.
+        /// </summary>
         public static void SaveOrUpdate(string gstin, EInvoiceResult record)
         {
             if (record == null || string.IsNullOrWhiteSpace(record.BillNo)) return;
 
-            // An explicit FinancialYear wins; otherwise the FY comes from GeneratedAt, not the
-            // bill date, so GetByBillNo may search a different year.
+            // An explicit FinancialYear wins; otherwise the FY comes from GeneratedAt, which every
+            // caller sets to the bill date, so GetByBillNo searches the same year.
             string fyKey = !string.IsNullOrWhiteSpace(record.FinancialYear) ? record.FinancialYear : GetFinancialYearKey(record.GeneratedAt);
             record.FinancialYear = fyKey;
 
@@ -136,7 +145,7 @@ namespace EInvoiceEWB.Data
                     string cacheKey = $"{gstin}_{fyKey}";
                     // Safe to call under the held lock because C# locks are reentrant on the same
                     // thread.
-                    List<EInvoiceResult> yearData = GetAllByFinancialYear(gstin, fyKey);
+                    List<EInvoiceResult> yearData = new List<EInvoiceResult>(GetAllByFinancialYear(gstin, fyKey, true));
 
                     int existingIdx = yearData.FindIndex(r => string.Equals(r.BillNo, record.BillNo.Trim(), StringComparison.OrdinalIgnoreCase));
                     if (existingIdx >= 0)
@@ -152,8 +161,9 @@ namespace EInvoiceEWB.Data
 
                     string filePath = GetJsonFilePath(gstin, fyKey);
                     string json = JsonConvert.SerializeObject(yearData, Formatting.Indented);
-                    // The in-memory list is changed before writing; if the write throws, the cache
-                    // still holds the change although the file does not.
+                    // The change is made on a copy that replaces the cached list only once the file
+                    // is written, so readers never see a list being changed and a failed write
+                    // leaves the cache as the file is.
                     File.WriteAllText(filePath, json);
 
                     _cache[cacheKey] = yearData;
@@ -161,6 +171,7 @@ namespace EInvoiceEWB.Data
                 catch (Exception ex)
                 {
                     Console.WriteLine("[EInvoiceRepository] Error saving record: " + ex.Message);
+                    throw;
                 }
             }
         }
@@ -168,10 +179,11 @@ namespace EInvoiceEWB.Data
         /// <summary>Filters FY records to fetch only pending/failed IRN tasks for Manual Verification UI tab.</summary>
         public static List<EInvoiceResult> GetPendingQueue(string gstin)
         {
-            // Only the FY containing today is scanned; pending items from an earlier FY are not
-            // returned.
+            // The FY containing today and the one before it are scanned, so items left pending when
+            // a new FY starts are still retried.
             string currentFy = GetFinancialYearKey(DateTime.Now);
-            var records = GetAllByFinancialYear(gstin, currentFy);
+            string previousFy = GetFinancialYearKey(DateTime.Now.AddYears(-1));
+            var records = GetAllByFinancialYear(gstin, previousFy).Concat(GetAllByFinancialYear(gstin, currentFy));
             // Status values are compared exactly and case-sensitively.
             return records.Where(r => r.Status == "Pending_EInvoice" || r.Status == "Failed").ToList();
         }
@@ -187,7 +199,7 @@ namespace EInvoiceEWB.Data
                 try
                 {
                     string cacheKey = $"{gstin}_{fyKey}";
-                    List<EInvoiceResult> yearData = GetAllByFinancialYear(gstin, fyKey);
+                    List<EInvoiceResult> yearData = new List<EInvoiceResult>(GetAllByFinancialYear(gstin, fyKey, true));
                     // Removes every record with the matching BillNo, not just the first.
                     int removed = yearData.RemoveAll(r => string.Equals(r.BillNo, billNo.Trim(), StringComparison.OrdinalIgnoreCase));
                     
@@ -195,8 +207,8 @@ namespace EInvoiceEWB.Data
                     {
                         string filePath = GetJsonFilePath(gstin, fyKey);
                         string json = JsonConvert.SerializeObject(yearData, Formatting.Indented);
-                        // As in SaveOrUpdate, the list is already changed when the write happens,
-                        // so a failed write leaves cache and file out of step.
+                        // As in SaveOrUpdate, the copy is cached only after the write, so a failed
+                        // write leaves cache and file in step.
                         File.WriteAllText(filePath, json);
                         _cache[cacheKey] = yearData;
                         return true;
