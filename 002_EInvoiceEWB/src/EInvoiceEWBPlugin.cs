@@ -14,6 +14,7 @@ namespace EInvoiceEWB
     {
         private static readonly object _initLock = new object();
         private static bool _isInitialized = false;
+        private static bool _startupScheduled = false;
         static TrayIconManager _trayManager;
 
         private string _name = "E-Invoice & E-Way Bill";
@@ -89,22 +90,27 @@ namespace EInvoiceEWB
                     // Force settings loader initialization
                     var settings = EInvoiceSettings.Instance;
                     
-                    // After a 6-second delay, run startup cleanup and initialize the WebView2 Manager in the background
-                    System.Threading.Tasks.Task.Delay(6000).ContinueWith(_ =>
+                    // After a 6-second delay, run startup cleanup and initialize the WebView2 Manager in the background.
+                    // It is scheduled once, so a retry after a later step failed does not repeat it.
+                    if (!_startupScheduled)
                     {
-                        // The delayed task has no continuation of its own, so its failures are
-                        // swallowed here; otherwise they would surface only as unobserved task
-                        // exceptions.
-                        try
+                        _startupScheduled = true;
+                        System.Threading.Tasks.Task.Delay(6000).ContinueWith(_ =>
                         {
-                            Services.MaintenanceCleanupService.RunStartupCleanup();
-                            string sellerGstin = settings.SellerGstin;
-                            // The WebView2 start-up task is discarded, so failures inside it are
-                            // not observed here.
-                            _ = EInvoiceEWB.Automation.WebView2.WebView2Manager.Instance.InitializeAsync(sellerGstin);
-                        }
-                        catch { }
-                    });
+                            // The delayed task has no continuation of its own, so its failures are
+                            // swallowed here; otherwise they would surface only as unobserved task
+                            // exceptions.
+                            try
+                            {
+                                Services.MaintenanceCleanupService.RunStartupCleanup();
+                                string sellerGstin = settings.SellerGstin;
+                                // The WebView2 start-up task is discarded, so failures inside it are
+                                // not observed here.
+                                _ = EInvoiceEWB.Automation.WebView2.WebView2Manager.Instance.InitializeAsync(sellerGstin);
+                            }
+                            catch { }
+                        });
+                    }
 
                     // Initialize and register TrayIconManager
                     if (_trayManager == null)

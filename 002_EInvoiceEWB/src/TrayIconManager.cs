@@ -36,6 +36,7 @@ namespace EInvoiceEWB
         /// </summary>
         public static TrayIconManager Instance { get; private set; } = null!;
         private Icon? _currentCustomIcon = null;
+        private EventHandler<bool>? _sessionStateHandler;
 
         public TrayIconManager()
         {
@@ -130,8 +131,9 @@ namespace EInvoiceEWB
                 // Initial icon state
                 UpdateTrayIconState(false);
 
-                // Subscribe to WebView session active changes
-                WebView2Manager.Instance.SessionStateChanged += (s, active) => UpdateTrayIconState(active);
+                // Subscribe to WebView session active changes; Dispose unsubscribes
+                _sessionStateHandler = (s, active) => UpdateTrayIconState(active);
+                WebView2Manager.Instance.SessionStateChanged += _sessionStateHandler;
 
                 // Start native Windows Message Loop for WinForms components inside this thread
                 System.Windows.Forms.Application.Run();
@@ -411,6 +413,8 @@ namespace EInvoiceEWB
         /// </summary>
         public void Dispose()
         {
+            // The manager is a singleton that outlives this one, so its event must let go of it.
+            if (_sessionStateHandler != null) WebView2Manager.Instance.SessionStateChanged -= _sessionStateHandler;
             if (_notifyIcon != null)
             {
                 _notifyIcon.Visible = false;

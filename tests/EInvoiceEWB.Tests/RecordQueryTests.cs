@@ -110,7 +110,7 @@ namespace EInvoiceEWB.Tests
         }
 
         [Fact]
-        public void PendingQueueKeepsLastYearsItemsAndReadsWhileSaving()
+        public async Task PendingQueueKeepsLastYearsItemsAndReadsWhileSaving()
         {
             Store("P-1", DateTime.Now.AddYears(-1), false);
             Assert.Equal(new[] { "P-1" }, EInvoiceRepository.GetPendingQueue(SellerGstin).Select(r => r.BillNo));
@@ -125,7 +125,7 @@ namespace EInvoiceEWB.Tests
             }
             finally
             {
-                saving.Wait();
+                await saving;
             }
             Assert.Equal(301, EInvoiceRepository.GetPendingQueue(SellerGstin).Count);
         }

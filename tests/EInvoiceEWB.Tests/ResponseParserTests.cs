@@ -64,6 +64,7 @@ namespace EInvoiceEWB.Tests
         [InlineData("   ")]
         [InlineData("{\"Status\":1,\"Data\":[{\"AckNo\":112010456789}]}")]
         [InlineData("<html>Session expired, please log in again</html>")]
+        [InlineData("{\"Status\":1,\"Data\":{\"ReqHash\":\"" + Irn + "\"}}")]
         public void BlankOrUnrecognisedTextGivesNull(string reply)
         {
             Assert.Null(ResponseInterceptor.ParseGovResponse(reply));

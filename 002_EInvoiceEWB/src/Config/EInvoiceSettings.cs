@@ -278,6 +278,8 @@ namespace EInvoiceEWB.Config
             catch (Exception ex)
             {
                 Console.WriteLine("[EInvoiceSettings] Error saving config: " + ex.Message);
+                // Rethrown so the caller can tell the user the settings were not saved.
+                throw;
             }
         }
     }

@@ -7,6 +7,7 @@ using EInvoiceEWB.Rendering;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -211,10 +212,9 @@ namespace EInvoiceEWB.Services
                 return true; // No active e-invoice, proceed with edit
             }
 
-            // Age is measured from GeneratedAt, which holds the bill date rather than the
-            // submission time. For a bill dated at midnight, the 24-hour window therefore closes
-            // 24 hours after that midnight.
-            TimeSpan age = DateTime.Now - existing.GeneratedAt;
+            // Age is measured from the acknowledgement date, when the IRN was generated;
+            // GeneratedAt holds the bill date and stands in only when no date can be read.
+            TimeSpan age = DateTime.Now - GetGenerationTime(existing);
 
             // Exactly 24.0 hours still counts as inside the window because the check uses <=.
             if (age.TotalHours <= 24.0)
@@ -265,6 +265,18 @@ namespace EInvoiceEWB.Services
             }
         }
 
+        /// <summary>
+        /// When the IRN was generated: the acknowledgement date as the portal or the manual entry
+        /// gives it, else the bill date in GeneratedAt.
+        /// </summary>
+        private static DateTime GetGenerationTime(EInvoiceResult record)
+        {
+            string[] formats = { "yyyy-MM-dd HH:mm:ss", "dd-MM-yyyy HH:mm", "dd/MM/yyyy hh:mm:ss tt", "dd/MM/yyyy HH:mm:ss" };
+            return DateTime.TryParseExact(record.AckDate?.Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime ackTime)
+                ? ackTime
+                : record.GeneratedAt;
+        }
+
         public async Task<bool> HandleBillDeletePreCheckAsync(string gstin, DateTime billDate, string billNo)
         {
             var existing = EInvoiceRepository.GetByBillNo(gstin, billDate, billNo);
@@ -276,7 +288,7 @@ namespace EInvoiceEWB.Services
                 return true;
             }
 
-            TimeSpan age = DateTime.Now - existing.GeneratedAt;
+            TimeSpan age = DateTime.Now - GetGenerationTime(existing);
 
             if (age.TotalHours <= 24.0)
             {

@@ -236,9 +236,9 @@ namespace EInvoiceEWB.Services
                 {
                     if (dict.TryGetValue(propName, out object val) && val != null)
                     {
-                        // Convert.ChangeType uses the current culture when a string holds a
-                        // decimal.
-                        return (T)Convert.ChangeType(val, typeof(T));
+                        // Strings are converted in the invariant culture, so "1234.50" reads the
+                        // same on a machine whose culture writes a decimal comma.
+                        return (T)Convert.ChangeType(val, typeof(T), CultureInfo.InvariantCulture);
                     }
                 }
 
@@ -250,7 +250,7 @@ namespace EInvoiceEWB.Services
                     object val = prop.GetValue(obj, null);
                     if (val != null)
                     {
-                        return (T)Convert.ChangeType(val, typeof(T));
+                        return (T)Convert.ChangeType(val, typeof(T), CultureInfo.InvariantCulture);
                     }
                 }
             }

@@ -246,7 +246,7 @@ namespace EInvoiceEWB.Services
                 {
                     if (dict.TryGetValue(propName, out object value) && value != null)
                     {
-                        return (T)Convert.ChangeType(value, typeof(T));
+                        return (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
                     }
                 }
                 
@@ -257,7 +257,7 @@ namespace EInvoiceEWB.Services
                     object value = prop.GetValue(obj, null);
                     if (value != null)
                     {
-                        return (T)Convert.ChangeType(value, typeof(T));
+                        return (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
                     }
                 }
             }

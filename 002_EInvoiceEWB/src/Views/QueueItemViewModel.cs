@@ -17,7 +17,7 @@ namespace EInvoiceEWB.Views
         private string _errorMessage = null!;
         /// <summary>
         /// Only the selection, status and error message raise change notifications; the other
-        /// properties are treated as fixed once the row is filled.
+        /// properties change only when a document is pulled again, which redraws the grid.
         /// </summary>
         public bool IsSelected { get => _isSelected; set { _isSelected = value; OnPropertyChanged(nameof(IsSelected)); } }
         public string BillNo { get; set; } = null!;

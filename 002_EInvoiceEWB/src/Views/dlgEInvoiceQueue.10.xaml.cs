@@ -174,83 +174,93 @@ namespace EInvoiceEWB.Views
                 }
                 else
                 {
-                    // Fetch invoice payload from data repository
-                    var inv = EInvoiceRepository.GetByBillNo(gstin, item.GeneratedAt, item.BillNo);
-                    // With no stored record for this bill, nothing is submitted or saved and the
-                    // row is only counted as processed.
-                    if (inv != null)
+                    try
                     {
-                        if (!string.IsNullOrWhiteSpace(inv.PayloadJson))
+                        // Fetch invoice payload from data repository
+                        var inv = EInvoiceRepository.GetByBillNo(gstin, item.GeneratedAt, item.BillNo);
+                        // With no stored record for this bill, nothing is submitted or saved and the
+                        // row is only counted as processed.
+                        if (inv != null)
                         {
-                            var gov = JsonConvert.DeserializeObject<GovInvoicePayload>(inv.PayloadJson);
-                            // A payload that deserializes to null is skipped without saving, so
-                            // the stored record keeps its earlier status and message.
-                            if (gov != null)
+                            if (!string.IsNullOrWhiteSpace(inv.PayloadJson))
                             {
-                                var result = await WebView2Manager.Instance.SubmitPayloadAsync(gov, gstin, EInvoiceSettings.Instance.WatchdogTimeoutSeconds);
-                                if (result != null && result.Success)
+                                var gov = JsonConvert.DeserializeObject<GovInvoicePayload>(inv.PayloadJson);
+                                // A payload that deserializes to null is skipped without saving, so
+                                // the stored record keeps its earlier status and message.
+                                if (gov != null)
                                 {
-                                    inv.Success = true;
-                                    inv.Status = "Generated";
-                                    inv.Irn = result.Irn;
-                                    inv.AckNo = result.AckNo;
-                                    inv.AckDate = result.AckDate;
-                                    inv.SignedQRCode = result.SignedQRCode;
-                                    inv.SignedInvoice = result.SignedInvoice;
-                                    inv.EwbNo = result.EwbNo;
-                                    inv.EwbDate = result.EwbDate;
-                                    inv.EwbValidUntil = result.EwbValidUntil;
-                                    // Clearing the message here stops an earlier failure text from
-                                    // being saved with a successful record.
-                                    inv.ErrorMessage = string.Empty;
-
-                                    // Generate and store on-disk QR code PNG
-                                    QrCodeService.GenerateQrBitmap(inv.SignedQRCode, EInvoiceSettings.Instance.QrDimensionPixels, gstin, inv.BillNo, inv.GeneratedAt);
-
-                                    // Persist updated transaction
-                                    EInvoiceRepository.SaveOrUpdate(gstin, inv);
-
-                                    // Raise internal PlugIn Event to update parent Sales Bill database fields
-                                    success++;
-                                    var pluginEvent = new PluginEventArgs
+                                    var result = await WebView2Manager.Instance.SubmitPayloadAsync(gov, gstin, EInvoiceSettings.Instance.WatchdogTimeoutSeconds);
+                                    if (result != null && result.Success)
                                     {
-                                        pluginType = PluginType.Notify,
-                                        param = new ExpandoObject()
-                                    };
+                                        inv.Success = true;
+                                        inv.Status = "Generated";
+                                        inv.Irn = result.Irn;
+                                        inv.AckNo = result.AckNo;
+                                        inv.AckDate = result.AckDate;
+                                        inv.SignedQRCode = result.SignedQRCode;
+                                        inv.SignedInvoice = result.SignedInvoice;
+                                        inv.EwbNo = result.EwbNo;
+                                        inv.EwbDate = result.EwbDate;
+                                        inv.EwbValidUntil = result.EwbValidUntil;
+                                        // Clearing the message here stops an earlier failure text from
+                                        // being saved with a successful record.
+                                        inv.ErrorMessage = string.Empty;
 
-                                    dynamic evtData = pluginEvent.param;
-                                    evtData.Action = "UpdateBillEInvoiceDetails";
-                                    evtData.BillNo = item.BillNo;
-                                    evtData.BillDate = item.GeneratedAt;
-                                    evtData.Irn = result.Irn ?? "";
-                                    evtData.AckNoDate = !string.IsNullOrWhiteSpace(result.AckNo) 
-                                        ? $"Ack No: {result.AckNo} | Date: {result.AckDate:dd-MM-yyyy HH:mm}" 
-                                        : "";
-                                    evtData.SignedQr = result.SignedQRCode ?? "";
-                                    evtData.EwbDetails = !string.IsNullOrWhiteSpace(result.EwbNo) 
-                                        ? $"E-Way Bill No: {result.EwbNo} | Valid Until: {result.EwbValidUntil:dd-MM-yyyy HH:mm}" 
-                                        : "";
+                                        // Generate and store on-disk QR code PNG
+                                        QrCodeService.GenerateQrBitmap(inv.SignedQRCode, EInvoiceSettings.Instance.QrDimensionPixels, gstin, inv.BillNo, inv.GeneratedAt);
 
-                                    EInvoiceEWBPlugin.Instance?.OnRaisePluginEvent(pluginEvent);
-                                }
-                                else
-                                {
-                                    inv.Success = false;
-                                    inv.Status = "Failed";
-                                    inv.ErrorMessage = result?.ErrorMessage ?? "Portal submission failed";
-                                    // Failures are saved too, so the stored record shows the
-                                    // latest portal error on the next queue load.
-                                    EInvoiceRepository.SaveOrUpdate(gstin, inv);
+                                        // Persist updated transaction
+                                        EInvoiceRepository.SaveOrUpdate(gstin, inv);
+
+                                        // Raise internal PlugIn Event to update parent Sales Bill database fields
+                                        success++;
+                                        var pluginEvent = new PluginEventArgs
+                                        {
+                                            pluginType = PluginType.Notify,
+                                            param = new ExpandoObject()
+                                        };
+
+                                        dynamic evtData = pluginEvent.param;
+                                        evtData.Action = "UpdateBillEInvoiceDetails";
+                                        evtData.BillNo = item.BillNo;
+                                        evtData.BillDate = item.GeneratedAt;
+                                        evtData.Irn = result.Irn ?? "";
+                                        evtData.AckNoDate = !string.IsNullOrWhiteSpace(result.AckNo) 
+                                            ? $"Ack No: {result.AckNo} | Date: {result.AckDate:dd-MM-yyyy HH:mm}" 
+                                            : "";
+                                        evtData.SignedQr = result.SignedQRCode ?? "";
+                                        evtData.EwbDetails = !string.IsNullOrWhiteSpace(result.EwbNo) 
+                                            ? $"E-Way Bill No: {result.EwbNo} | Valid Until: {result.EwbValidUntil:dd-MM-yyyy HH:mm}" 
+                                            : "";
+
+                                        EInvoiceEWBPlugin.Instance?.OnRaisePluginEvent(pluginEvent);
+                                    }
+                                    else
+                                    {
+                                        inv.Success = false;
+                                        inv.Status = "Failed";
+                                        inv.ErrorMessage = result?.ErrorMessage ?? "Portal submission failed";
+                                        // Failures are saved too, so the stored record shows the
+                                        // latest portal error on the next queue load.
+                                        EInvoiceRepository.SaveOrUpdate(gstin, inv);
+                                    }
                                 }
                             }
+                            else
+                            {
+                                // Without a stored payload there is nothing to resubmit; only the
+                                // message is saved, and the record status is left as it was.
+                                inv.ErrorMessage = "No saved government payload found for offline resubmission. Please open and resave bill.";
+                                EInvoiceRepository.SaveOrUpdate(gstin, inv);
+                            }
                         }
-                        else
-                        {
-                            // Without a stored payload there is nothing to resubmit; only the
-                            // message is saved, and the record status is left as it was.
-                            inv.ErrorMessage = "No saved government payload found for offline resubmission. Please open and resave bill.";
-                            EInvoiceRepository.SaveOrUpdate(gstin, inv);
-                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // As for rows with bill data, a payload that fails to parse or a submit,
+                        // QR or save that throws fails this row only, and the batch goes on.
+                        item.Status = "Failed";
+                        item.ErrorMessage = ex.Message;
                     }
                 }
 

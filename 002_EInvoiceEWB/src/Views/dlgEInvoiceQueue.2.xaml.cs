@@ -70,17 +70,21 @@ namespace EInvoiceEWB.Views
                     // otherwise the destination trader and city.
                     string deliveryPoint = !string.IsNullOrWhiteSpace(existingEwb) ? existingEwb : $"To: {challanData.ToTrdName} ({challanData.ToCity})";
 
-                    // On reload only the selection, data, status and note change. BuyerGstin and
-                    // TotalInvoiceValue keep the values from the first pull, and the subTotal just
-                    // computed is not applied.
+                    // On reload the selection, data, buyer, value, status and note are all taken
+                    // from the document as it stands now, so an edited challan is exported as
+                    // edited.
                     if (existingQueueItem != null)
                     {
                         existingQueueItem.IsSelected = true;
                         existingQueueItem.BillData = challanData;
+                        existingQueueItem.BuyerGstin = (string)(challanData.ToGstin?.ToString() ?? "URP");
+                        existingQueueItem.TotalInvoiceValue = subTotal;
                         existingQueueItem.Status = challanStatus;
                         existingQueueItem.ErrorMessage = deliveryPoint;
                         
                         lblPullFeedback.Text = $"Challan #{docNo} reloaded.";
+                        // Buyer and value raise no change notice, so the rows are redrawn.
+                        gridQueue.Items.Refresh();
                         gridQueue.SelectedItem = existingQueueItem;
                         // Returning here skips the queue-count and "loaded" labels below, which
                         // only matter when a row was added.
@@ -173,13 +177,18 @@ namespace EInvoiceEWB.Views
                     
                     if (existingQueueItem != null)
                     {
-                        // Refresh the existing item
+                        // Refresh the existing item with the bill as it stands now, so an edited
+                        // bill is sent with its new value and buyer
                         existingQueueItem.IsSelected = true;
                         existingQueueItem.BillData = billData;
+                        existingQueueItem.BuyerGstin = string.IsNullOrWhiteSpace(gstin) ? "URP" : gstin;
+                        existingQueueItem.TotalInvoiceValue = billAmt;
                         existingQueueItem.Status = status;
                         existingQueueItem.ErrorMessage = note;
                         
                         lblPullFeedback.Text = $"Bill #{docNo} reloaded.";
+                        // Buyer and value raise no change notice, so the rows are redrawn.
+                        gridQueue.Items.Refresh();
                         gridQueue.SelectedItem = existingQueueItem;
                     }
                     else

@@ -68,6 +68,13 @@ namespace EInvoiceEWB.Views
                 }
 
                 var settings = EInvoiceEWB.Config.EInvoiceSettings.Instance;
+                // The trip sheet is uploaded as it is, so a missing vehicle is asked for rather
+                // than made up.
+                if (string.IsNullOrWhiteSpace(vehicleNo))
+                {
+                    MessageBox.Show("None of the selected documents has a vehicle number recorded.\n\nPlease record the vehicle number on the documents before exporting a Consolidated Trip Sheet.", "Vehicle Number Required", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                 int stateCode = 29;
                 // If StateCode does not parse, TryParse sets stateCode to 0 rather than keeping
                 // 29, so the "> 0" check below is what restores 29.

@@ -32,7 +32,8 @@ namespace EInvoiceEWB.Views
                     try
                     {
                         // JToken.Parse throws on content that is not JSON, which sends the file to
-                        // the line-based parser in the catch block below.
+                        // the line-based parser in the catch block below; any other error goes to
+                        // the outer catch and is shown.
                         var jsonToken = JToken.Parse(content);
                         JArray resultsArray = null;
 
@@ -65,9 +66,9 @@ namespace EInvoiceEWB.Views
                                 string ackDate = (string)item["ackDt"] ?? (string)item["AckDt"] ?? (string)item["ack_date"] ?? DateTime.Now.ToString("dd-MM-yyyy HH:mm");
                                 string qrCode = (string)item["signedQRCode"] ?? (string)item["SignedQRCode"] ?? (string)item["qr_code"] ?? "";
                                 string ewbNo = (string)item["ewbNo"] ?? (string)item["EwbNo"] ?? (string)item["ewb_no"] ?? "";
-                                // When no validity is given, it defaults to one day after the
-                                // import time.
-                                string ewbValidUntil = (string)item["ewbValidUntil"] ?? (string)item["ewbDt"] ?? (string)item["EwbDt"] ?? DateTime.Now.AddDays(1).ToString("dd-MM-yyyy HH:mm");
+                                // The validity is read under its usual keys first; when no validity
+                                // is given, it defaults to one day after the import time.
+                                string ewbValidUntil = (string)item["ewbValidUntil"] ?? (string)item["ewbValidTill"] ?? (string)item["EwbValidTill"] ?? (string)item["validUpto"] ?? (string)item["ewbDt"] ?? (string)item["EwbDt"] ?? DateTime.Now.AddDays(1).ToString("dd-MM-yyyy HH:mm");
 
                                 // An entry needs a document number and at least one of IRN or
                                 // e-way bill number; any other entry is skipped silently.
@@ -86,9 +87,13 @@ namespace EInvoiceEWB.Views
                                     };
 
                                     dynamic parameters = evtArgs.param;
-                                    parameters.Action = "UpdateBillEInvoiceDetails";
+                                    // As in the text path, the mode radio button picks the host
+                                    // action and the number goes as both BillNo and RefNo.
+                                    parameters.Action = rbModeChallans.IsChecked == true ? "UpdateChallanEwbDetails" : "UpdateBillEInvoiceDetails";
                                     parameters.BillNo = docNo;
+                                    parameters.RefNo = docNo;
                                     parameters.BillDate = DateTime.Today;
+                                    parameters.RefDate = DateTime.Today;
                                     parameters.Irn = irn;
                                     parameters.AckNoDate = ackInfo;
                                     parameters.SignedQr = qrCode;
@@ -117,7 +122,7 @@ namespace EInvoiceEWB.Views
                             }
                         }
                     }
-                    catch
+                    catch (Newtonsoft.Json.JsonReaderException)
                     {
                         // Fallback to Tab/CSV separated text parsing
                         var lines = File.ReadAllLines(filePath);
@@ -147,8 +152,8 @@ namespace EInvoiceEWB.Views
                                     };
 
                                     dynamic parameters = evtArgs.param;
-                                    // The mode radio button picks the host action here. The JSON
-                                    // path always sends the bill action, whatever the mode.
+                                    // The mode radio button picks the host action here, as in the
+                                    // JSON path.
                                     parameters.Action = rbModeChallans.IsChecked == true ? "UpdateChallanEwbDetails" : "UpdateBillEInvoiceDetails";
                                     parameters.BillNo = docNo;
                                     // The document number is sent as both BillNo and RefNo, so

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -59,9 +60,8 @@ namespace EInvoiceEWB.Views
         {
             string inputEwb = txtEwbNo.Text?.Trim() ?? "";
 
-            // Accepts text of at least 12 characters that parses as an Int64, which caps it at 19
-            // digits.
-            if (string.IsNullOrWhiteSpace(inputEwb) || inputEwb.Length < 12 || !long.TryParse(inputEwb, out _))
+            // Accepts exactly 12 plain digits: no sign, spaces or separators.
+            if (string.IsNullOrWhiteSpace(inputEwb) || inputEwb.Length != 12 || !long.TryParse(inputEwb, NumberStyles.None, CultureInfo.InvariantCulture, out _))
             {
                 System.Windows.MessageBox.Show("Please enter a valid 12-digit numeric E-Way Bill Number.", "Validation Notice", MessageBoxButton.OK, MessageBoxImage.Warning);
                 txtEwbNo.Focus();

@@ -294,7 +294,7 @@ namespace EInvoiceEWB.Views
 
                 cfg.Save();
 
-                Automation.WebView2.EInvoiceBrowserWindow loginWindow = new Automation.WebView2.EInvoiceBrowserWindow(txtSellerGstin.Text, null, null, null);
+                Automation.WebView2.EInvoiceBrowserWindow loginWindow = new Automation.WebView2.EInvoiceBrowserWindow(cfg.SellerGstin, null, null, null);
                 loginWindow.ShowDialog();
             }
             catch (Exception ex)

@@ -155,12 +155,14 @@ namespace EInvoiceEWB.Automation.WebView2
                     string result = await browserView.CoreWebView2.ExecuteScriptAsync(session_script);
                     // ExecuteScriptAsync returns its result JSON-encoded, so a boolean true from
                     // the session check arrives as the text "true". Any other value, including
-                    // "null", means the user is not logged in yet.
-                    if (string.Equals(result?.Trim(), "true", StringComparison.OrdinalIgnoreCase))
+                    // "null", means the user is not logged in yet. A check slower than the
+                    // interval leaves several ticks awaiting it, so only a tick that still finds
+                    // the timer running goes on.
+                    if (string.Equals(result?.Trim(), "true", StringComparison.OrdinalIgnoreCase) && _loginDetectTimer?.IsEnabled == true)
                     {
                         // The timer is stopped before any awaits. Without this, the next
-                        // one-second tick could detect the session again and start a second upload
-                        // while the first is still running.
+                        // one-second tick, or one already awaiting the check, could detect the
+                        // session again and start a second upload while the first is still running.
                         _loginDetectTimer.Stop();
                         lblStatus.Text = "Authentication successful. Ready for billing.";
                         WebView2Manager.Instance.SetSessionActive(true);
@@ -232,9 +234,17 @@ namespace EInvoiceEWB.Automation.WebView2
                                                 this.DialogResult = true;
                                                 this.Close();
                                             }
+                                            else
+                                            {
+                                                lblStatus.Text = "Downloaded file holds no IRN. Use 'Import Ack File' or 'Manual Entry / Paste'.";
+                                            }
                                         }
                                     }
-                                    catch { }
+                                    catch (Exception ex)
+                                    {
+                                        AuditLogger.LogError("EInvoiceBrowserWindow", ex, "Error reading downloaded acknowledgment");
+                                        lblStatus.Text = "Downloaded acknowledgment could not be read. Use 'Import Ack File'.";
+                                    }
                                 });
                             }
                         };
@@ -242,11 +252,21 @@ namespace EInvoiceEWB.Automation.WebView2
                     catch { }
                 };
 
-                // 2. Navigate to Bulk Upload page
+                // 2. Navigate to Bulk Upload page, then wait for it to finish loading and give its
+                // scripts a further 2.5 s, so the lookups below run on the upload page.
+                var pageLoaded = new TaskCompletionSource<bool>();
+                EventHandler<CoreWebView2NavigationCompletedEventArgs> onLoaded = null;
+                onLoaded = (snd, args) =>
+                {
+                    // A page still loading when Navigate is called ends as cancelled; that is not
+                    // the upload page.
+                    if (args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
+                    browserView.CoreWebView2.NavigationCompleted -= onLoaded;
+                    pageLoaded.TrySetResult(args.IsSuccess);
+                };
+                browserView.CoreWebView2.NavigationCompleted += onLoaded;
                 browserView.CoreWebView2.Navigate(bulkUploadUrl);
-                // A fixed 2.5 s wait stands in for waiting on the page load. If the page is
-                // slower, the file-input lookup below finds nothing and the upload script may run
-                // against the wrong page.
+                await pageLoaded.Task;
                 await Task.Delay(2500);
 
                 // 3. Inject physical JSON file using CDP DOM.setFileInputFiles

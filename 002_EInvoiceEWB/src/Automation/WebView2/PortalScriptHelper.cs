@@ -189,9 +189,10 @@ namespace EInvoiceEWB.Automation.WebView2
                             return 'upload_clicked';
                         }
 
-                        // 3. Inspect page for immediate Ack Table or success message
-                        var irnCell = document.querySelector('td:contains(""Irn""), td:contains(""IRN""), [id*=""lblIrn"" i], [id*=""txtIrn"" i]');
-                        var ackCell = document.querySelector('td:contains(""Ack""), [id*=""lblAck"" i]');
+                        // 3. Inspect page for immediate Ack Table or success message: the first cell
+                        // whose text holds the word, or labelled element, in page order
+                        var irnCell = Array.prototype.find.call(document.querySelectorAll('td, [id*=""lblIrn"" i], [id*=""txtIrn"" i]'), function(el) { return el.tagName !== 'TD' || /Irn|IRN/.test(el.textContent); });
+                        var ackCell = Array.prototype.find.call(document.querySelectorAll('td, [id*=""lblAck"" i]'), function(el) { return el.tagName !== 'TD' || /Ack/.test(el.textContent); });
                         if (irnCell) {
                             return 'irn_found:' + irnCell.innerText;
                         }
@@ -277,9 +278,9 @@ namespace EInvoiceEWB.Automation.WebView2
             
             // setField skips empty values and only fills the first element that matches. count
             // therefore gives the number of fields actually written, not the number of arguments
-            // passed. The decimal format follows the current culture, so a culture with comma
-            // decimals would write '1234,50'.
-            return $@"
+            // passed. Numbers are written in the invariant culture, so a culture with comma
+            // decimals still writes '1234.50'.
+            return FormattableString.Invariant($@"
                 (function() {{
                     try {{
                         function setField(selectors, val) {{
@@ -329,7 +330,7 @@ namespace EInvoiceEWB.Automation.WebView2
                         return 'error: ' + err.message;
                     }}
                 }})();
-            ";
+            ");
         }
     }
 }

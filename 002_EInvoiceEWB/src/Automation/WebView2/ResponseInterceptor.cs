@@ -191,10 +191,10 @@ namespace EInvoiceEWB.Automation.WebView2
             try
             {
                 // The regex scan runs when JSON parsing fails, or when the JSON had neither an IRN
-                // nor an error text. It needs the first standalone run of 64 hex characters. Any
-                // such hex string counts as an IRN, which means HTML containing one can still
-                // produce a success result.
-                var irnMatch = Regex.Match(trimmed, @"\b([a-fA-F0-9]{64})\b");
+                // nor an error text. It needs a standalone run of 64 hex characters that either
+                // opens the text, as a pasted IRN does, or follows an "IRN" label within 60
+                // characters, so another hash on a page or in a reply is not taken for an IRN.
+                var irnMatch = Regex.Match(trimmed, @"(?is)(?:^|\birn\b.{0,60}?)\b([a-f0-9]{64})\b");
                 if (irnMatch.Success)
                 {
                     var extractedIrn = irnMatch.Groups[1].Value;
@@ -213,13 +213,18 @@ namespace EInvoiceEWB.Automation.WebView2
                     var ewbMatch = Regex.Match(trimmed, @"(?i)(?:ewb|eway|e-way)(?:\s*bill)?(?:\s*no)?[:\s\-]+(\d{12})");
                     var extractedEwb = ewbMatch.Success ? ewbMatch.Groups[1].Value : "";
 
+                    // The acknowledgement date is taken only from the text, as in "Ack Date:
+                    // 2026-02-10 14:30:00"; without one it stays empty.
+                    var ackDateMatch = Regex.Match(trimmed, @"(?i)ack(?:nowledgement)?\s*(?:date|dt)[:\s\-]+(\d[\d/\-]+\d(?:\s+\d{1,2}:\d{2}(?::\d{2})?)?)");
+                    var extractedAckDate = ackDateMatch.Success ? ackDateMatch.Groups[1].Value : "";
+
                     return new EInvoiceResult
                     {
                         Success = true,
                         Status = "Generated",
                         Irn = extractedIrn,
                         AckNo = extractedAck,
-                        AckDate = DateTime.Now.ToString("dd-MM-yyyy HH:mm"),
+                        AckDate = extractedAckDate,
                         SignedQRCode = extractedQr,
                         EwbNo = extractedEwb,
                         GeneratedAt = DateTime.Now

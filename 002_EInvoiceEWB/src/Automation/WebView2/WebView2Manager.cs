@@ -55,8 +55,9 @@ namespace EInvoiceEWB.Automation.WebView2
         public async Task InitializeAsync(string gstin)
         {
             // Returns early only when already set up for the same GSTIN, compared
-            // case-insensitively. A different GSTIN runs setup again and builds a new environment
-            // on its own profile folder, but the existing host window and WebView are reused.
+            // case-insensitively. A different GSTIN, or a setup that timed out, runs setup again
+            // and builds a new environment on its own profile folder; the existing host window is
+            // reused with a new WebView, since a WebView keeps the first environment it was given.
             if (_isInitialized && string.Equals(_activeProfileGstin, gstin, StringComparison.OrdinalIgnoreCase))
                 return;
 
@@ -119,11 +120,20 @@ namespace EInvoiceEWB.Automation.WebView2
                                 _backgroundHostWindow.Show();
                                 _backgroundHostWindow.Hide();
                             }
+                            else
+                            {
+                                _backgroundWebView?.Dispose();
+                                _backgroundWebView = new Microsoft.Web.WebView2.Wpf.WebView2();
+                                _backgroundHostWindow.Content = _backgroundWebView;
+                                _backgroundHostWindow.Show();
+                                _backgroundHostWindow.Hide();
+                            }
 
                             var initTask = _backgroundWebView.EnsureCoreWebView2Async(_environment);
                             // A 4-second cap keeps a stalled runtime from blocking the UI thread's
-                            // caller. On timeout the interceptor is not attached, yet
-                            // initialization is still marked complete below.
+                            // caller. On timeout the interceptor is not attached, and
+                            // initialization is not marked complete below, so the next call
+                            // tries again.
                             var completedInit = await Task.WhenAny(initTask, Task.Delay(4000));
                             if (completedInit == initTask)
                             {
@@ -145,9 +155,9 @@ namespace EInvoiceEWB.Automation.WebView2
                     }).Task.Unwrap();
                 }
 
-                // Set even when the background WebView failed or timed out inside the dispatcher
-                // block; callers must check CoreWebView2 for null rather than rely on this flag.
-                _isInitialized = true;
+                // Set only when the background WebView has its core, so a failed or timed-out
+                // setup is tried again on the next call.
+                _isInitialized = _backgroundWebView?.CoreWebView2 != null;
                 StartHeartbeatTimer();
                 AuditLogger.LogInfo("WebView2Manager", "Initialized WebView2 Environment for profile " + cleanGstin);
             }
@@ -220,7 +230,7 @@ namespace EInvoiceEWB.Automation.WebView2
         public async Task<EInvoiceResult> SubmitPayloadAsync(GovInvoicePayload payload, string gstin, int timeoutSeconds = 8)
         {
             await _dispatchLock.WaitAsync();
-            var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
             try
             {
                 await InitializeAsync(gstin);
