@@ -86,6 +86,8 @@ namespace EInvoiceEWB.Tests
 
             Assert.NotNull(EInvoiceRepository.GetByBillNo(SellerGstin, billDate, "D-21"));
             Assert.Null(EInvoiceRepository.GetByBillNo(SellerGstin, new DateTime(2026, 4, 1), "D-21"));
+            Store("D-22   ", billDate, true);
+            Assert.NotNull(EInvoiceRepository.GetByBillNo(SellerGstin, billDate, "D-22"));
 
             Assert.True(EInvoiceRepository.DeleteRecord(SellerGstin, billDate, " d-21 "));
             EInvoiceRepository.InvalidateCache();

@@ -122,7 +122,7 @@ namespace EInvoiceEWB.Data
             
             // BillNo is matched trimmed and case-insensitively, but only within the FY of
             // billDate.
-            return yearData.FirstOrDefault(r => string.Equals(r.BillNo, billNo.Trim(), StringComparison.OrdinalIgnoreCase));
+            return yearData.FirstOrDefault(r => string.Equals(r.BillNo?.Trim(), billNo.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace EInvoiceEWB.Data
                     // thread.
                     List<EInvoiceResult> yearData = new List<EInvoiceResult>(GetAllByFinancialYear(gstin, fyKey, true));
 
-                    int existingIdx = yearData.FindIndex(r => string.Equals(r.BillNo, record.BillNo.Trim(), StringComparison.OrdinalIgnoreCase));
+                    int existingIdx = yearData.FindIndex(r => string.Equals(r.BillNo?.Trim(), record.BillNo.Trim(), StringComparison.OrdinalIgnoreCase));
                     if (existingIdx >= 0)
                     {
                         // Replacement keeps the record's position, so file order stays insertion
@@ -201,7 +201,7 @@ namespace EInvoiceEWB.Data
                     string cacheKey = $"{gstin}_{fyKey}";
                     List<EInvoiceResult> yearData = new List<EInvoiceResult>(GetAllByFinancialYear(gstin, fyKey, true));
                     // Removes every record with the matching BillNo, not just the first.
-                    int removed = yearData.RemoveAll(r => string.Equals(r.BillNo, billNo.Trim(), StringComparison.OrdinalIgnoreCase));
+                    int removed = yearData.RemoveAll(r => string.Equals(r.BillNo?.Trim(), billNo.Trim(), StringComparison.OrdinalIgnoreCase));
                     
                     if (removed > 0)
                     {

@@ -192,9 +192,9 @@ namespace EInvoiceEWB.Automation.WebView2
             {
                 // The regex scan runs when JSON parsing fails, or when the JSON had neither an IRN
                 // nor an error text. It needs a standalone run of 64 hex characters that either
-                // opens the text, as a pasted IRN does, or follows an "IRN" label within 60
-                // characters, so another hash on a page or in a reply is not taken for an IRN.
-                var irnMatch = Regex.Match(trimmed, @"(?is)(?:^|\birn\b.{0,60}?)\b([a-f0-9]{64})\b");
+                // opens the text, as a pasted IRN does, or follows an "IRN" label or column header
+                // within 300 characters, so another hash in a reply is not taken for an IRN.
+                var irnMatch = Regex.Match(trimmed, @"(?is)(?:^|\birn\b.{0,300}?)\b([a-f0-9]{64})\b");
                 if (irnMatch.Success)
                 {
                     var extractedIrn = irnMatch.Groups[1].Value;

@@ -302,9 +302,11 @@ namespace EInvoiceEWB.Automation.WebView2
                     ? await _backgroundWebView.CoreWebView2.ExecuteScriptAsync(script)
                     : await Application.Current.Dispatcher.InvokeAsync(() => _backgroundWebView.CoreWebView2.ExecuteScriptAsync(script)).Task.Unwrap();
 
-                // Any non-empty, non-"null" script result counts as success; the content of the
-                // portal's reply is not inspected here.
-                return !string.IsNullOrWhiteSpace(responseJson) && responseJson != "null";
+                // Any non-empty, non-"null" script result counts as success, unless the portal's
+                // reply parses to a failure, as when it refuses the cancellation with an error.
+                if (string.IsNullOrWhiteSpace(responseJson) || responseJson == "null") return false;
+                var reply = ResponseInterceptor.ParseGovResponse(JsonConvert.DeserializeObject<string>(responseJson));
+                return reply == null || reply.Success;
             }
             catch (Exception ex)
             {
